@@ -44,9 +44,11 @@ namespace Nashlyakvachat {
     static Api() { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
     public string Token { get; private set; }
     public Dictionary<string, object> User { get; private set; }
+    /// Адресът на сървъра: NSHL_SERVER, ако е зададен.
+    public static readonly string Server = Environment.GetEnvironmentVariable("NSHL_SERVER") ?? "https://nshl.example";
 
     static HttpWebRequest Req(string method, string path, string token) {
-      var r = (HttpWebRequest)WebRequest.Create(path.StartsWith("http") ? path : "https://nshl.example" + path);
+      var r = (HttpWebRequest)WebRequest.Create(path.StartsWith("http") ? path : Server + path);
       r.Method = method;
       r.UserAgent = "Nashlyakvachat/" + AppInfo.Version;
       r.Timeout = 60000;              // 60 s до първия байт

@@ -33,7 +33,7 @@ namespace Nashlyakvachat {
       string key = Fill(fileKey);
       var f = R.File(key);
       if (f == null) throw new Exception("Няма го в огледалото: " + key);
-      string url = "https://nshl.example" + J.S_(f, "url"), name = J.S_(f, "name");
+      string url = Api.Server + J.S_(f, "url"), name = J.S_(f, "name");
       long size = Convert.ToInt64(f["size"]);
 
       if (DryRun) {            // проба — без теглене, само проверка, че линкът го има

@@ -359,7 +359,8 @@ namespace Nashlyakvachat
 
         public static string CurrentSid()
         {
-            return System.Security.Principal.WindowsIdentity.GetCurrent().User.Value;
+            // Mono has no SIDs (WindowsIdentity.User throws there), so the user's name stands for it.
+            try { return System.Security.Principal.WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { return CurrentUser(); }
         }
 
         public static string CurrentUser()

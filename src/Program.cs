@@ -41,7 +41,7 @@ namespace Nashlyakvachat {
                 // Reads the raw file to confirm the plain password text is absent before the round
                 // trip is checked.
                 if (File.ReadAllText(f).Contains("Тайна-Парола")) throw new Exception("паролата е във файла в явен вид");
-                var l = RunState.LoadFrom(f); var r = l.GetAnswers();
+                var l = RunState.LoadFrom(f); var r = l.GetAnswers(new Dictionary<string, object>[0]);
                 var checks = new[] {
                     Tuple.Create("клиент", r.Str("client") == "Проба ЕООД"),
                     Tuple.Create("отметка", r.Str("sql.server") == "true"),
