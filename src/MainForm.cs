@@ -59,7 +59,7 @@ namespace Nashlyakvachat {
         }
 
         // Страница с една карта, контролите един под друг; отдолу — лента с бутони.
-        private Control Page(string title, Control bar, params Control[] items) {
+        private void Page(string title, Control bar, params Control[] items) {
             var host = new Panel { Dock = DockStyle.Fill };
             var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false,
                 AutoScroll = true, Padding = new Padding(18, 16, 18, 8) };
@@ -69,7 +69,6 @@ namespace Nashlyakvachat {
             host.Controls.Add(flow);
             if (bar != null) host.Controls.Add(bar);
             ShowPage(host);
-            return host;
         }
 
         private static FlowLayoutPanel Bar(params Control[] items) {
