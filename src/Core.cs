@@ -280,9 +280,9 @@ namespace Nashlyakvachat
                             var ver = VersionFor(a, product) ?? r.Current(pk) ?? "current";
                             var extra = new Dictionary<string, string>
                             {
-                                { "extra_key", pk },
-                                { "extra_title", r.ProductTitle(pk) },
-                                { "extra_version", ver }
+                                { "product_key", pk },
+                                { "product_title", r.ProductTitle(pk) },
+                                { "version", ver }
                             };
                             result.Add(new PlanStep(step, extra, Fill(J.S_(step, "text", null), r, a, extra)));
                         }

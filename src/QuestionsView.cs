@@ -348,7 +348,9 @@ namespace Nashlyakvachat {
             // rebuilds.
             if (grid.Tag as string == sig) return;
             grid.SuspendLayout();
+            var old = grid.Controls.Cast<Control>().ToList();
             grid.Controls.Clear(); grid.RowCount = 0;
+            foreach (var c in old) c.Dispose();   // иначе дръжките и обработчиците им се трупат
             var keep = _versionChoice[id];
             // Choices for products that are no longer selected are dropped, so the getter never
             // returns versions for products that were unchecked.
