@@ -20,13 +20,13 @@ namespace Nashlyakvachat {
       ctx.Step = p.Def; ctx.Extra = p.Extra; ctx.StepRestart = false;
       switch (p.Do) {
         case "install":
-          var file = ctx.Get(J.S_(p.Def, "file") ?? J.S_(p.Def, "media"));
-          ctx.CheckSigner(file, J.S_(p.Def, "signer"));
+          var file = ctx.Get(J.S(p.Def, "file") ?? J.S(p.Def, "media"));
+          ctx.CheckSigner(file, J.S(p.Def, "signer"));
           var ok = J.A(p.Def, "ok").Select(Convert.ToInt32).ToArray();
           ctx.Run(file, ctx.P("args", ""), ok.Length > 0 ? ok : new[] { 0, 3010, 1641 }, p.Title);
           break;
         case "ps":
-          string script, name = J.S_(p.Def, "script");
+          string script, name = J.S(p.Def, "script");
           if (name == null || !Steps.TryGetValue(name, out script)) throw new Exception("Няма вграден скрипт „" + name + "“.");
           ctx.Ps(script, null, p.Title);
           break;

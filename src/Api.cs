@@ -10,9 +10,9 @@ using System.Web.Script.Serialization;
 
 namespace Nashlyakvachat {
   internal static class J {
-    static readonly JavaScriptSerializer S = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 200 };
-    public static object Parse(string s)  { return S.DeserializeObject(s); }
-    public static string Write(object o)  { return S.Serialize(o); }
+    static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 200 };
+    public static object Parse(string s)  { return Serializer.DeserializeObject(s); }
+    public static string Write(object o)  { return Serializer.Serialize(o); }
 
     // Достъп до JSON-обектите
     public static Dictionary<string, object> D(object o) { return o as Dictionary<string, object> ?? new Dictionary<string, object>(); }
@@ -23,7 +23,7 @@ namespace Nashlyakvachat {
       // accepted. Any other value yields an empty array.
       object[] a = o as object[]; if (a != null) return a; var al = o as System.Collections.ArrayList; return al != null ? al.ToArray() : new object[0];
     }
-    public static string S_(Dictionary<string, object> d, string k, string def = null) {
+    public static string S(Dictionary<string, object> d, string k, string def = null) {
       object o; if (d == null || !d.TryGetValue(k, out o) || o == null) return def;
       // Booleans come out as lowercase "true" or "false" rather than "True" or "False", which
       // matches how B reads them back.
@@ -72,7 +72,7 @@ namespace Nashlyakvachat {
         if (resp == null) throw new ApiException("Няма връзка със сървъра (" + ex.Status + ").");
         string text; using (var rd = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) text = rd.ReadToEnd();
         // An error body that is not JSON is ignored, and the status code is reported instead.
-        string msg = null; try { var j = J.D(J.Parse(text)); msg = J.S_(j, "error") ?? J.S_(j, "detail"); } catch {}
+        string msg = null; try { var j = J.D(J.Parse(text)); msg = J.S(j, "error") ?? J.S(j, "detail"); } catch {}
         // A 401 with no message of its own becomes a prompt to sign in again.
         if (resp.StatusCode == HttpStatusCode.Unauthorized && msg == null) msg = "Влез отново.";
         throw new ApiException(msg ?? ("Сървърът отговори " + (int)resp.StatusCode + "."));
@@ -81,18 +81,18 @@ namespace Nashlyakvachat {
 
     public void Login(string email, string password) {
       var j = Call("POST", "/api/login", new Dictionary<string, object> { { "email", email }, { "password", password }, { "machine", Environment.MachineName }, { "os", AppInfo.Os() }, { "app", AppInfo.Full } }, null);
-      Token = J.S_(j, "token"); User = J.D(j, "user");
+      Token = J.S(j, "token"); User = J.D(j, "user");
       if (string.IsNullOrEmpty(Token)) throw new ApiException("Сървърът не върна сесия.");
     }
 
     public static string Register(string email, string name, string note) {
       var j = Call("POST", "/api/register", new Dictionary<string, object> { { "email", email }, { "name", name }, { "note", note }, { "machine", Environment.MachineName }, { "os", AppInfo.Os() }, { "app", AppInfo.Full } }, null);
-      return J.S_(j, "message", "Заявката е изпратена.");
+      return J.S(j, "message", "Заявката е изпратена.");
     }
 
     public string ChangePassword(string oldPw, string newPw) {
       var j = Call("POST", "/api/password", new Dictionary<string, object> { { "old", oldPw }, { "new", newPw } }, Token);
-      return J.S_(j, "message", "Паролата е сменена.");
+      return J.S(j, "message", "Паролата е сменена.");
     }
 
     public void Logout() {
@@ -103,10 +103,10 @@ namespace Nashlyakvachat {
     /// Взема подписания пакет и проверява подписа му.
     public Dictionary<string, object> GetBundle() {
       var r = Call("GET", "/api/bundle", null, Token);
-      var b = VerifyBundle(J.S_(r, "key_id"), J.S_(r, "payload"), J.S_(r, "sig"));
+      var b = VerifyBundle(J.S(r, "key_id"), J.S(r, "payload"), J.S(r, "sig"));
       // These fields are set only after VerifyBundle returns, so they always hold a payload that
       // passed the check.
-      LastKeyId = J.S_(r, "key_id"); LastPayload = J.S_(r, "payload"); LastSig = J.S_(r, "sig");
+      LastKeyId = J.S(r, "key_id"); LastPayload = J.S(r, "payload"); LastSig = J.S(r, "sig");
       return b;
     }
 
@@ -132,7 +132,7 @@ namespace Nashlyakvachat {
       var b = J.D(J.Parse(Encoding.UTF8.GetString(payload)));
       // A validly signed payload of another kind is still refused, so signed data meant for
       // something else is not treated as a bundle.
-      if (J.S_(b, "kind") != "nashlyakvachat.bundle")
+      if (J.S(b, "kind") != "nashlyakvachat.bundle")
         throw new ApiException("Непознат пакет.");
       return b;
     }

@@ -26,14 +26,14 @@ namespace Nashlyakvachat {
     public string Fill(string text) { return Logic.Fill(text, R, A, Extra); }
 
     /// Един параметър от Step-а с попълнени {токени}.
-    public string P(string key, string def = null) { return Fill(J.S_(Step, key, def)); }
+    public string P(string key, string def = null) { return Fill(J.S(Step, key, def)); }
 
     /// Сваля файла от огледалото и го проверява по SHA-256; при проба само проверява линка.
     public string Get(string fileKey) {
       string key = Fill(fileKey);
       var f = R.File(key);
       if (f == null) throw new Exception("Няма го в огледалото: " + key);
-      string url = Api.Server + J.S_(f, "url"), name = J.S_(f, "name");
+      string url = Api.Server + J.S(f, "url"), name = J.S(f, "name");
       long size = Convert.ToInt64(f["size"]);
 
       if (DryRun) {            // проба — без теглене, само проверка, че линкът го има
@@ -45,9 +45,9 @@ namespace Nashlyakvachat {
       }
 
       // кеш-папката е по хеша на файла, не по името
-      string dest = Path.Combine(Cache, J.S_(f, "sha256").Substring(0, 16), name);
+      string dest = Path.Combine(Cache, J.S(f, "sha256").Substring(0, 16), name);
       Log("  тегля " + name + " (" + (size / 1048576.0).ToString("0.0") + " MB)…");
-      Api.Download(url, dest, size, J.S_(f, "sha256"), delegate(long have, long total) {
+      Api.Download(url, dest, size, J.S(f, "sha256"), delegate(long have, long total) {
         // Math.Max avoids dividing by zero when the size is 0. For example, 50 of 200 bytes shows
         // as 25%.
         if (Status != null) Status("Тегля " + name + ": " + (have * 100 / Math.Max(1, total)) + "%");

@@ -44,7 +44,7 @@ namespace Nashlyakvachat
         {
             // Returns null when no question has the id. If several share an id, the first one
             // wins.
-            return Questions.FirstOrDefault(q => J.S_(q, "id", null) == id);
+            return Questions.FirstOrDefault(q => J.S(q, "id", null) == id);
         }
 
         /// <summary>
@@ -70,12 +70,12 @@ namespace Nashlyakvachat
             // Prefers the entry for this machine's arch, then "any", then the product name itself.
             // For example, with {"x64":"a64","any":"a"} a 64-bit machine gets "a64" and a 32-bit
             // one gets "a".
-            return J.S_(set, Arch, null) ?? J.S_(set, "any", null) ?? product;
+            return J.S(set, Arch, null) ?? J.S(set, "any", null) ?? product;
         }
 
         public string ProductTitle(string key)
         {
-            return J.S_(J.D(Products, key), "title", key);
+            return J.S(J.D(Products, key), "title", key);
         }
 
         public List<string> Versions(string key)
@@ -85,12 +85,12 @@ namespace Nashlyakvachat
 
         public string Current(string key)
         {
-            return J.S_(J.D(Products, key), "current", null);
+            return J.S(J.D(Products, key), "current", null);
         }
 
         public string VersionDate(string key, string version)
         {
-            return J.S_(J.D(J.D(Products, key), "dates"), version, null);
+            return J.S(J.D(J.D(Products, key), "dates"), version, null);
         }
 
         public Dictionary<string, object> File(string key)
@@ -284,14 +284,14 @@ namespace Nashlyakvachat
                                 { "product_title", r.ProductTitle(pk) },
                                 { "version", ver }
                             };
-                            result.Add(new PlanStep(step, extra, Fill(J.S_(step, "text", null), r, a, extra)));
+                            result.Add(new PlanStep(step, extra, Fill(J.S(step, "text", null), r, a, extra)));
                         }
                     }
                     continue;
                 }
                 if (!When(step, a)) continue;
                 Dictionary<string, string> ext = null;
-                var fileKey = J.S_(step, "file", null) ?? J.S_(step, "media", null);
+                var fileKey = J.S(step, "file", null) ?? J.S(step, "media", null);
                 // A file key starting with "{" is a placeholder and is not looked up as a product.
                 // For "prod/x", only the part before "/" is checked.
                 if (fileKey != null && !fileKey.StartsWith("{"))
@@ -300,7 +300,7 @@ namespace Nashlyakvachat
                     if (r.Products.ContainsKey(bare))
                         ext = new Dictionary<string, string> { { "current_version", r.Current(bare) ?? "" } };
                 }
-                result.Add(new PlanStep(step, ext, Fill(J.S_(step, "text", null), r, a, ext)));
+                result.Add(new PlanStep(step, ext, Fill(J.S(step, "text", null), r, a, ext)));
             }
             return result;
         }
@@ -317,10 +317,10 @@ namespace Nashlyakvachat
             Def = def;
             Extra = extra;
             // Falls back to the step's "do" value when the step has no text.
-            Title = title ?? J.S_(def, "do", null);
+            Title = title ?? J.S(def, "do", null);
         }
 
-        public string Do { get { return J.S_(Def, "do", null); } }
+        public string Do { get { return J.S(Def, "do", null); } }
     }
 
     /// <summary>
@@ -378,15 +378,15 @@ namespace Nashlyakvachat
             if (!System.IO.File.Exists(path)) return null;
             var j = J.D(J.Parse(System.IO.File.ReadAllText(path, Encoding.UTF8)));
             // A file whose "kind" does not match is treated as if no state existed.
-            if (J.S_(j, "kind", null) != "nashlyakvachat.state") return null;
+            if (J.S(j, "kind", null) != "nashlyakvachat.state") return null;
             var s = new RunState
             {
-                Email = J.S_(j, "email", null), Sid = J.S_(j, "sid", null), User = J.S_(j, "user", null),
-                Machine = J.S_(j, "machine", null), Created = J.S_(j, "created", null), KeyId = J.S_(j, "key_id", null),
-                Payload = J.S_(j, "payload", null), Sig = J.S_(j, "sig", null), LogText = J.S_(j, "log", ""),
-                Reason = J.S_(j, "reason", ""), Result = J.S_(j, "result", "ok"),
-                Next = Convert.ToInt32(J.S_(j, "next", "0")), Total = Convert.ToInt32(J.S_(j, "total", "0")),
-                InstallId = Convert.ToInt64(J.S_(j, "install_id", "0")), NeedsRestart = J.B(j, "needs_restart", false)
+                Email = J.S(j, "email", null), Sid = J.S(j, "sid", null), User = J.S(j, "user", null),
+                Machine = J.S(j, "machine", null), Created = J.S(j, "created", null), KeyId = J.S(j, "key_id", null),
+                Payload = J.S(j, "payload", null), Sig = J.S(j, "sig", null), LogText = J.S(j, "log", ""),
+                Reason = J.S(j, "reason", ""), Result = J.S(j, "result", "ok"),
+                Next = Convert.ToInt32(J.S(j, "next", "0")), Total = Convert.ToInt32(J.S(j, "total", "0")),
+                InstallId = Convert.ToInt64(J.S(j, "install_id", "0")), NeedsRestart = J.B(j, "needs_restart", false)
             };
             foreach (var kv in J.D(j, "values")) s.Values[kv.Key] = kv.Value;
             foreach (var kv in J.D(j, "secrets")) s.Secrets[kv.Key] = Convert.ToString(kv.Value);
@@ -470,7 +470,7 @@ namespace Nashlyakvachat
                 a.Secret.Add(kv.Key);
             }
             foreach (var q in questions)
-                if (J.B(q, "local_only", false) || J.S_(q, "type", null) == "password") a.Secret.Add(J.S_(q, "id", null));
+                if (J.B(q, "local_only", false) || J.S(q, "type", null) == "password") a.Secret.Add(J.S(q, "id", null));
             return a;
         }
 

@@ -127,7 +127,7 @@ namespace Nashlyakvachat {
             go.Click += (s, e) => {
                 if (!Try(msg, () => _api.Login(email.Text.Trim(), pw.Secret))) return;
                 _email = email.Text.Trim();
-                _head.Set(J.S_(_api.User, "name", _email), "Нашляквачът " + AppInfo.Full);
+                _head.Set(J.S(_api.User, "name", _email), "Нашляквачът " + AppInfo.Full);
                 _pwBtn.Visible = true;
                 AcceptButton = null;
                 var wait = Note("Взимам пакета от сървъра…", Theme.Muted);
@@ -159,7 +159,7 @@ namespace Nashlyakvachat {
             if (r.Profiles.Count > 0) {
                 var prof = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Font = Theme.Base, Margin = new Padding(0, 6, 0, 0) };
                 prof.Items.Add("(без профил)");
-                foreach (var p in r.Profiles) prof.Items.Add(J.S_(p, "name", "?"));
+                foreach (var p in r.Profiles) prof.Items.Add(J.S(p, "name", "?"));
                 prof.SelectedIndex = profile == null ? 0 : r.Profiles.IndexOf(profile) + 1;
                 prof.SelectedIndexChanged += (s, e) => ShowQuestions(r, prof.SelectedIndex == 0 ? null : r.Profiles[prof.SelectedIndex - 1]);
                 bar.Controls.Add(prof);
@@ -230,14 +230,14 @@ namespace Nashlyakvachat {
         private void Steps(RunState s, Ctx ctx, List<PlanStep> plan) {
             for (int i = s.Next; i < plan.Count; i++) {
                 var p = plan[i];
-                string why = J.S_(p.Def, "restart_before") == "if_pending" ? RunState.PendingReboot() : null;
+                string why = J.S(p.Def, "restart_before") == "if_pending" ? RunState.PendingReboot() : null;
                 // Рестартът преди стъпката — веднъж за стъпка, иначе би се въртял в кръг.
                 if (why != null && s.Count("b:" + i) == 0) { s.Restarts["b:" + i] = 1; s.Next = i; Restart(s, ctx, why); return; }
                 ctx.Log("[" + (i + 1) + "/" + plan.Count + "] " + p.Title);
                 // Грешна стъпка се записва и се продължава, както в --selftest.
                 try { Actions.Run(ctx, p); }
                 catch (Exception ex) { ctx.Log("  ✗ " + ex.Message); s.Result = "failed"; }
-                if (J.S_(p.Def, "restart_after") == "if_needed" && ctx.StepRestart && s.Count("a:" + i) == 0) {
+                if (J.S(p.Def, "restart_after") == "if_needed" && ctx.StepRestart && s.Count("a:" + i) == 0) {
                     s.Restarts["a:" + i] = 1; s.Next = i + 1; Restart(s, ctx, "„" + p.Title + "“ поиска рестарт"); return;
                 }
             }

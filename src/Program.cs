@@ -80,20 +80,20 @@ namespace Nashlyakvachat {
                 var api = new Api(); api.Login(args[1], Environment.GetEnvironmentVariable("NSHL_TEST_PW"));
                 var bundle = api.GetBundle();
                 var r = new Recipe(bundle);
-                Console.WriteLine("пакет: подписът е валиден; рецепта v" + J.S_(r.Body, "v") + ", въпроси " + r.Questions.Count + ", стъпки " + r.Steps.Count);
+                Console.WriteLine("пакет: подписът е валиден; рецепта v" + J.S(r.Body, "v") + ", въпроси " + r.Questions.Count + ", стъпки " + r.Steps.Count);
                 var a = new Answers();
                 var input = J.D(J.Parse(File.ReadAllText(args[2])));
                 // JSON arrays become List<string> so they match the form that multi-choice answers
                 // take in the form UI.
                 foreach (var kv in input) { var arr = kv.Value as object[]; a.Values[kv.Key] = arr != null ? arr.Select(Convert.ToString).ToList() : kv.Value; }
                 // въпросите local_only и паролите се пазят като тайни.
-                foreach (var q in r.Questions) if (J.B(q, "local_only", false) || J.S_(q, "type") == "password") a.Secret.Add(J.S_(q, "id"));
+                foreach (var q in r.Questions) if (J.B(q, "local_only", false) || J.S(q, "type") == "password") a.Secret.Add(J.S(q, "id"));
                 // автоматичните отговори от избраната опция (sets), ако още не са дадени
                 foreach (var q in r.Questions) {
-                    var v = a.Str(J.S_(q, "id")); if (J.S_(q, "type") != "choice" || v == null) continue;
+                    var v = a.Str(J.S(q, "id")); if (J.S(q, "type") != "choice" || v == null) continue;
                     // If no option matches the answer, o is null and J.D(o, "sets") is relied on
                     // to yield nothing.
-                    var o = J.A(q, "options").Select(J.D).FirstOrDefault(p => J.S_(p, "value") == v);
+                    var o = J.A(q, "options").Select(J.D).FirstOrDefault(p => J.S(p, "value") == v);
                     // Answers given in the file take priority over the values an option sets.
                     foreach (var kv in J.D(o, "sets")) if (!a.Values.ContainsKey(kv.Key)) a.Values[kv.Key] = Convert.ToString(kv.Value);
                 }
@@ -105,10 +105,10 @@ namespace Nashlyakvachat {
                 foreach (var p in plan) {
                     Console.WriteLine("[" + (++done) + "/" + plan.Count + "] " + p.Title + "  (" + p.Do + ")");
                     // В пробата рестартът преди стъпката само се отбелязва.
-                    if (J.S_(p.Def, "restart_before") == "if_pending")
+                    if (J.S(p.Def, "restart_before") == "if_pending")
                         Console.WriteLine("  [проба] чака ли Windows рестарт: " + (RunState.PendingReboot() ?? "не") + " — ако да, тук рестарт и продължение");
                     // Рестартът след стъпката също само се отбелязва.
-                    if (J.S_(p.Def, "restart_after") == "if_needed")
+                    if (J.S(p.Def, "restart_after") == "if_needed")
                         Console.WriteLine("  [проба] ако стъпката поиска рестарт — рестарт тук и продължение");
                     // A failing step is counted and the run goes on, so one run reports every
                     // failing step.

@@ -29,7 +29,7 @@ namespace Nashlyakvachat {
             _r = r;
             _prof = J.D(profile, "answers");
             _locked = new HashSet<string>(J.A(profile, "locked").Select(Convert.ToString));
-            _profName = J.S_(profile, "name", null);
+            _profName = J.S(profile, "name", null);
             BackColor = Theme.Back;
             Controls.Add(_flow);
             // Sections follow the recipe's own order first. Any section named only by a question
@@ -37,14 +37,14 @@ namespace Nashlyakvachat {
             // "Други".
             var order = J.A(r.Body, "sections").Select(Convert.ToString).ToList();
             foreach (var q in r.Questions) {
-                var sec = J.S_(q, "section", "Други");
+                var sec = J.S(q, "section", "Други");
                 if (!order.Contains(sec)) order.Add(sec);
             }
             foreach (var sec in order) {
                 var card = new CardPanel(sec);
                 _cards[sec] = card;
                 _flow.Controls.Add(card);
-                foreach (var q in r.Questions.Where(x => J.S_(x, "section", "Други") == sec))
+                foreach (var q in r.Questions.Where(x => J.S(x, "section", "Други") == sec))
                     AddRow(card, q);
             }
             _flow.Controls.Add(_adv);
@@ -68,7 +68,7 @@ namespace Nashlyakvachat {
 
         // Ако профилът има отговор за въпроса, той става стойността по подразбиране.
         private Dictionary<string, object> Q(Dictionary<string, object> q) {
-            var id = J.S_(q, "id", null);
+            var id = J.S(q, "id", null);
             if (!_prof.ContainsKey(id)) return q;
             // The question is copied before the default is replaced, so the recipe's own
             // dictionary keeps its original default.
@@ -78,30 +78,30 @@ namespace Nashlyakvachat {
 
         private void AddRow(CardPanel card, Dictionary<string, object> q) {
             q = Q(q);
-            var id = J.S_(q, "id", null);
-            var type = J.S_(q, "type", null);
-            _sectionOf[id] = J.S_(q, "section", "Други");
+            var id = J.S(q, "id", null);
+            var type = J.S(q, "type", null);
+            _sectionOf[id] = J.S(q, "section", "Други");
             var row = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false,
                 AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0, 8, 0, 4) };
             if (type != "bool") row.Controls.Add(new Label {
-                Text = J.S_(q, "text", null) + (J.B(q, "required", false) ? "  *" : ""),
+                Text = J.S(q, "text", null) + (J.B(q, "required", false) ? "  *" : ""),
                 AutoSize = true, Font = Theme.Label, ForeColor = Theme.Text, Margin = new Padding(0, 0, 0, 4) });
 
             // The default is filled against an empty Answers. Placeholders that depend on other
             // answers therefore have nothing to draw on when the form is built.
-            Control input; Control extra = null; string def = Logic.Fill(J.S_(q, "default", null), _r, new Answers(), null);
+            Control input; Control extra = null; string def = Logic.Fill(J.S(q, "default", null), _r, new Answers(), null);
             switch (type) {
                 case "bool":
-                    var cb = new CheckBox { Text = J.S_(q, "text", null), AutoSize = true,
+                    var cb = new CheckBox { Text = J.S(q, "text", null), AutoSize = true,
                         Checked = J.B(q, "default", false), Font = Theme.Label, ForeColor = Theme.Text };
                     cb.CheckedChanged += (s, e) => Refresh2();
                     input = cb; _getters[id] = () => cb.Checked; break;
                 case "choice":
                     var cmb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 460, Font = Theme.Base };
                     foreach (var o in J.A(q, "options").Select(J.D))
-                        cmb.Items.Add(new Item(J.S_(o, "value", null),
-                            J.S_(o, "text", null) + (J.S_(o, "disabled", null) != null
-                                ? " — " + J.S_(o, "disabled", null) : "")));
+                        cmb.Items.Add(new Item(J.S(o, "value", null),
+                            J.S(o, "text", null) + (J.S(o, "disabled", null) != null
+                                ? " — " + J.S(o, "disabled", null) : "")));
                     var sel = cmb.Items.Cast<Item>().FirstOrDefault(i => i.Value == def);
                     if (sel != null) cmb.SelectedItem = sel;
                     cmb.SelectedIndexChanged += (s, e) => Refresh2();
@@ -111,7 +111,7 @@ namespace Nashlyakvachat {
                         AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0) };
                     var dv = J.A(q, "default").Select(Convert.ToString).ToList();
                     var boxes = new List<KeyValuePair<string, CheckBox>>();
-                    var all = J.S_(q, "select_all", null);
+                    var all = J.S(q, "select_all", null);
                     if (all != null) {
                         var link = new LinkLabel { Text = all, AutoSize = true, Font = Theme.Label,
                             LinkColor = Theme.Accent, ActiveLinkColor = Theme.AccentHover, Margin = new Padding(0, 0, 0, 4) };
@@ -127,14 +127,14 @@ namespace Nashlyakvachat {
                         };
                         list.Controls.Add(link);
                     }
-                    var vidFor = J.S_(q, "versions_id", null);   // „versions_id“: къде се пазят избраните версии
+                    var vidFor = J.S(q, "versions_id", null);   // „versions_id“: къде се пазят избраните версии
                     if (vidFor != null) _versionChoice[vidFor] = new Dictionary<string, string>();
                     foreach (var o in J.A(q, "options").Select(J.D)) {
-                        var cb2 = new CheckBox { Text = J.S_(o, "text", null), AutoSize = true,
-                            Font = Theme.Base, Checked = dv.Contains(J.S_(o, "value", null)),
+                        var cb2 = new CheckBox { Text = J.S(o, "text", null), AutoSize = true,
+                            Font = Theme.Base, Checked = dv.Contains(J.S(o, "value", null)),
                             Margin = new Padding(0, 2, 0, 2) };
                         list.Controls.Add(cb2);
-                        var val = J.S_(o, "value", null);
+                        var val = J.S(o, "value", null);
                         boxes.Add(new KeyValuePair<string, CheckBox>(val, cb2));
                         if (vidFor != null) {
                             var cn = _r.ProductKey(val);
@@ -193,7 +193,7 @@ namespace Nashlyakvachat {
                 default:
                     var tb = type == "password" ? (TextBox)new SecretBox { Width = 380, Font = Theme.Base }
                                                 : new TextBox { Width = 460, Text = def ?? "", Font = Theme.Base };
-                    if (type != "password") tb.AccessibleName = J.S_(q, "text", null);
+                    if (type != "password") tb.AccessibleName = J.S(q, "text", null);
                     // A password field returns its Secret, and any other field returns its plain
                     // Text.
                     input = tb; _getters[id] = () => tb is SecretBox ? ((SecretBox)tb).Secret : tb.Text;
@@ -258,15 +258,15 @@ namespace Nashlyakvachat {
                 input.Enabled = false;
                 row.Controls.Add(Hint("зададено от профила „" + _profName + "“ — не се сменя", type == "bool" ? 20 : 0));
             }
-            var hint = J.S_(q, "hint", null);
+            var hint = J.S(q, "hint", null);
             if (!string.IsNullOrEmpty(hint)) row.Controls.Add(Hint(hint, type == "bool" ? 20 : 0));
             _rows[id] = row;
             card.Controls.Add(row);
         }
 
         private void AddChoice(Answers a, Dictionary<string, object> q, object v) {
-            if (J.S_(q, "type", null) != "choice" || v == null) return;
-            var o = J.A(q, "options").Select(J.D).FirstOrDefault(x => J.S_(x, "value", null) == (string)v);
+            if (J.S(q, "type", null) != "choice" || v == null) return;
+            var o = J.A(q, "options").Select(J.D).FirstOrDefault(x => J.S(x, "value", null) == (string)v);
             if (o == null) return;
             foreach (var kv in J.D(o, "sets")) a.Values[kv.Key] = Convert.ToString(kv.Value);
         }
@@ -274,7 +274,7 @@ namespace Nashlyakvachat {
         public Answers Collect() {
             var a = new Answers();
             foreach (var q in _r.Questions) {
-                var id = J.S_(q, "id", null); var type = J.S_(q, "type", null);
+                var id = J.S(q, "id", null); var type = J.S(q, "type", null);
                 if (!Logic.When(q, a)) continue;
                 object v;
                 // Advanced questions that are hidden are never read from their widgets. They take
@@ -284,7 +284,7 @@ namespace Nashlyakvachat {
                     var d = Q(q);            // по подразбиране е заданото в профила, иначе въпросът си ходи по своите
                     if (type == "bool") v = J.B(d, "default", false);
                     else if (type == "multichoice") v = J.A(d, "default").Select(Convert.ToString).ToList();
-                    else v = Logic.Fill(J.S_(d, "default", null), _r, a, null);
+                    else v = Logic.Fill(J.S(d, "default", null), _r, a, null);
                 } else v = _getters[id]();
                 // An empty string counts as no answer for every type except "text". That keeps
                 // blank fields out of Values and lets the required check treat them as missing.
@@ -293,7 +293,7 @@ namespace Nashlyakvachat {
                 // The id is marked secret even when no value was stored.
                 if (J.B(q, "local_only", false) || type == "password") a.Secret.Add(id);
                 AddChoice(a, q, v);
-                var vid2 = J.S_(q, "versions_id", null);
+                var vid2 = J.S(q, "versions_id", null);
                 // Version choices are copied into Values only when the owning multichoice produced
                 // a value and registered a versions_id. The copy keeps later UI changes out of the
                 // result.
@@ -318,7 +318,7 @@ namespace Nashlyakvachat {
                 var a = new Answers();
                 var shown = new Dictionary<string, int>();
                 foreach (var q in _r.Questions) {
-                    var id = J.S_(q, "id", null);
+                    var id = J.S(q, "id", null);
                     bool visible = Logic.When(q, a) && (!J.B(q, "advanced", false) || _adv.Checked);
                     _rows[id].Visible = visible;
                     if (!visible) continue;
@@ -326,7 +326,7 @@ namespace Nashlyakvachat {
                     shown[sec] = (shown.ContainsKey(sec) ? shown[sec] : 0) + 1;
                     // The grid has to be rebuilt before its getter runs, so the returned
                     // dictionary matches the products chosen above it and not the previous set.
-                    if (J.S_(q, "type", null) == "versions") FillVersions(q, a);
+                    if (J.S(q, "type", null) == "versions") FillVersions(q, a);
                     var v = _getters[id]();
                     if (v != null) a.Values[id] = v;
                     AddChoice(a, q, v);
@@ -339,9 +339,9 @@ namespace Nashlyakvachat {
         }
 
         private void FillVersions(Dictionary<string, object> q, Answers a) {
-            var id = J.S_(q, "id", null);
+            var id = J.S(q, "id", null);
             var grid = (TableLayoutPanel)_inputs[id];
-            var prods = a.Get(J.S_(q, "for", null)) as List<string> ?? new List<string>();
+            var prods = a.Get(J.S(q, "for", null)) as List<string> ?? new List<string>();
             var sig = string.Join(",", prods);
             // The grid is rebuilt only when the product list changes. For example, "a,b" twice in
             // a row keeps the existing combos and their selections. Order counts, so "b,a" also
@@ -391,7 +391,7 @@ namespace Nashlyakvachat {
                         "Нашляквачът", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                     return "";
             foreach (var q in _r.Questions) {
-                var id = J.S_(q, "id", null); var type = J.S_(q, "type", null); var text = J.S_(q, "text", null);
+                var id = J.S(q, "id", null); var type = J.S(q, "type", null); var text = J.S(q, "text", null);
                 // Only questions whose rule holds and whose row is visible are validated. Hidden
                 // advanced questions are skipped here even though Collect filled them.
                 if (!Logic.When(q, a) || !_rows[id].Visible) continue;
@@ -399,14 +399,14 @@ namespace Nashlyakvachat {
                 if (J.B(q, "required", false) && (v == null || (s != null && s.Trim() == "")))
                     return "„" + text + "“ е задължително.";
                 if (type == "choice" && s != null) {
-                    var o = J.A(q, "options").Select(J.D).FirstOrDefault(x => J.S_(x, "value", null) == s);
-                    if (o != null && J.S_(o, "disabled", null) != null)
-                        return "„" + J.S_(o, "text", null) + "“ още не е налично.";
+                    var o = J.A(q, "options").Select(J.D).FirstOrDefault(x => J.S(x, "value", null) == s);
+                    if (o != null && J.S(o, "disabled", null) != null)
+                        return "„" + J.S(o, "text", null) + "“ още не е налично.";
                 }
                 // Everything below applies only to non-empty strings. Lists, dictionaries and
                 // bools stop at this point.
                 if (s == null || s == "") continue;
-                string pat = J.S_(q, "pattern", null);
+                string pat = J.S(q, "pattern", null);
                 if (pat != null && !System.Text.RegularExpressions.Regex.IsMatch(s, pat))
                     return "„" + text + "“ — недопустима стойност.";
                 // "not" values are compared without regard to case, so "Admin" is rejected when
@@ -414,7 +414,7 @@ namespace Nashlyakvachat {
                 if (J.A(q, "not").Select(Convert.ToString).Any(x => string.Equals(x, s, StringComparison.OrdinalIgnoreCase)))
                     return "„" + text + "“ не може да е „" + s + "“.";
                 int min;
-                if (int.TryParse(J.S_(q, "min_length", null), out min) && s.Length < min)
+                if (int.TryParse(J.S(q, "min_length", null), out min) && s.Length < min)
                     return "„" + text + "“ — поне " + min + " знака.";
                 foreach (var m in J.A(q, "must_contain").Select(Convert.ToString))
                     if (s.IndexOf(m, StringComparison.OrdinalIgnoreCase) < 0)

@@ -34,7 +34,7 @@ namespace Nashlyakvachat.Tests {
         public static Dictionary<string, object> Payload() {
             var api = new Api(); api.Login(Email, Password);
             var b = Get("/api/bundle", api.Token); api.Logout();
-            return J.D(J.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(J.S_(b, "payload")))));
+            return J.D(J.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(J.S(b, "payload")))));
         }
 
         public static Dictionary<string, object> ServerState() { return Get("/api/_state"); }

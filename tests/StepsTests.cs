@@ -49,7 +49,7 @@ namespace Nashlyakvachat.Tests {
         [Fact]
         public void DownloadResumesAPartAndRefusesAWrongHash() {
             var f = new Recipe(Stand.Payload()).File("delta/5.2.0");
-            string url = Api.Server + J.S_(f, "url"), sha = J.S_(f, "sha256"), dir = Path.Combine(Path.GetTempPath(), "nshl-dl");
+            string url = Api.Server + J.S(f, "url"), sha = J.S(f, "sha256"), dir = Path.Combine(Path.GetTempPath(), "nshl-dl");
             long size = Convert.ToInt64(f["size"]);
             var dest = Path.Combine(dir, "d.exe");
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
@@ -73,7 +73,7 @@ namespace Nashlyakvachat.Tests {
             foreach (var kv in J.D(J.Parse(File.ReadAllText(Path.Combine(Stand.Root, "stubs", "answers.json")))))
                 a.Values[kv.Key] = kv.Value is object[] arr ? arr.Select(Convert.ToString).ToList() : kv.Value;
             a.Secret.Add("sql.password");
-            foreach (var kv in J.D(J.A(r.Question("role"), "options").Select(J.D).First(o => J.S_(o, "value") == a.Str("role")), "sets")) a.Values[kv.Key] = kv.Value;
+            foreach (var kv in J.D(J.A(r.Question("role"), "options").Select(J.D).First(o => J.S(o, "value") == a.Str("role")), "sets")) a.Values[kv.Key] = kv.Value;
             var plan = Logic.Plan(r, a);
             Assert.Equal(new[] { "Windows: без заспиване по време на инсталацията", "SQL Server 2022", "SQL Server Management Studio", "Склад Про 3.06.112", "Делта Про 5.2.0", "Сметалото 1.4" }, plan.Select(p => p.Title));
             var log = new List<string>();

@@ -31,7 +31,7 @@ namespace Nashlyakvachat.Tests {
                 boxes[0].Text = "nov@nshl.invalid"; boxes[1].Text = "Нов Човек"; boxes[2].Text = "Фирма ООД";
                 Stand.Click(d, "Изпрати");
                 Assert.Contains("Заявката е приета.", Stand.Shown(d));
-                Assert.Contains(J.A(Stand.ServerState(), "requests").Select(J.D), r => J.S_(r, "name") == "Нов Човек" && J.S_(r, "note") == "Фирма ООД");
+                Assert.Contains(J.A(Stand.ServerState(), "requests").Select(J.D), r => J.S(r, "name") == "Нов Човек" && J.S(r, "note") == "Фирма ООД");
                 d.Close();
             }
             const string email = "smyana@nshl.invalid", old = "Стара-Парола-1", nw = "Нова-Парола-22";
@@ -106,9 +106,9 @@ namespace Nashlyakvachat.Tests {
                 Assert.True(log.IndexOf("[3/5] SQL Server Management Studio") < log.IndexOf("✗ Подписът на SSMS-Setup.exe не е валиден"));
                 Assert.True(log.IndexOf("✗ Подписът") < log.IndexOf("  Делта Про 5.2.0: готово (код 0)"));
                 var inst = Stand.LastInstall();
-                Assert.Equal("failed", J.S_(inst, "result"));
-                Assert.Equal(log.Trim(), J.S_(inst, "log").Replace("\r\n", "\n").Trim());
-                Assert.Equal("Проба ЕООД", J.S_(J.D(inst, "answers"), "client"));
+                Assert.Equal("failed", J.S(inst, "result"));
+                Assert.Equal(log.Trim(), J.S(inst, "log").Replace("\r\n", "\n").Trim());
+                Assert.Equal("Проба ЕООД", J.S(J.D(inst, "answers"), "client"));
                 Assert.False(J.D(inst, "answers").ContainsKey("sql.password"));
                 var ran = File.ReadAllText(Path.Combine(Tmp, "nshl-installer.log"));
                 Assert.Contains("SQL2022-Express.exe /Q /ACTION=Install /INSTANCENAME=NSHL /SAPWD=" + SqlPw, ran);
@@ -151,7 +151,7 @@ namespace Nashlyakvachat.Tests {
                     Assert.StartsWith("[1/3] Windows: без заспиване", log);
                     Assert.Contains("Рестарт на Windows: Windows Update", log);
                     Assert.Contains("[2/3] SQL Server 2022", log);
-                    Assert.Equal(log.Trim(), J.S_(J.D(J.D(Stand.ServerState(), "installs"), id.ToString()), "log").Replace("\r\n", "\n").Trim());
+                    Assert.Equal(log.Trim(), J.S(J.D(J.D(Stand.ServerState(), "installs"), id.ToString()), "log").Replace("\r\n", "\n").Trim());
                 }
                 Assert.Single(File.ReadAllLines(Path.Combine(Tmp, "nshl-shutdown.log")));
                 Assert.False(File.Exists(RunState.FilePath) || File.Exists(task));
