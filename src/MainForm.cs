@@ -167,7 +167,7 @@ namespace Nashlyakvachat {
             }
             next.Click += (s, e) => {
                 var a = view.Collect();
-                var err = view.Validate2(a);
+                var err = view.ValidateAnswers(a);
                 if (err == "") return;          // човекът се отказа на въпроса
                 if (err != null) { msg.Text = err; return; }
                 msg.Text = "";

@@ -48,9 +48,9 @@ namespace Nashlyakvachat {
                     AddRow(card, q);
             }
             _flow.Controls.Add(_adv);
-            _adv.CheckedChanged += (s, e) => Refresh2();
+            _adv.CheckedChanged += (s, e) => RefreshRows();
             _flow.Resize += (s, e) => FitWidths();
-            Refresh2();
+            RefreshRows();
             FitWidths();
         }
 
@@ -94,7 +94,7 @@ namespace Nashlyakvachat {
                 case "bool":
                     var cb = new CheckBox { Text = J.S(q, "text", null), AutoSize = true,
                         Checked = J.B(q, "default", false), Font = Theme.Label, ForeColor = Theme.Text };
-                    cb.CheckedChanged += (s, e) => Refresh2();
+                    cb.CheckedChanged += (s, e) => RefreshRows();
                     input = cb; _getters[id] = () => cb.Checked; break;
                 case "choice":
                     var cmb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 460, Font = Theme.Base };
@@ -104,7 +104,7 @@ namespace Nashlyakvachat {
                                 ? " — " + J.S(o, "disabled", null) : "")));
                     var sel = cmb.Items.Cast<Item>().FirstOrDefault(i => i.Value == def);
                     if (sel != null) cmb.SelectedItem = sel;
-                    cmb.SelectedIndexChanged += (s, e) => Refresh2();
+                    cmb.SelectedIndexChanged += (s, e) => RefreshRows();
                     input = cmb; _getters[id] = () => (cmb.SelectedItem as Item)?.Value; break;
                 case "multichoice":
                     var list = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false,
@@ -123,12 +123,12 @@ namespace Nashlyakvachat {
                             foreach (var p in boxes) p.Value.Checked = on;
                             _building = false;
                             link.Text = on ? "Махни всички" : all;
-                            Refresh2();
+                            RefreshRows();
                         };
                         list.Controls.Add(link);
                     }
-                    var vidFor = J.S(q, "versions_id", null);   // „versions_id“: къде се пазят избраните версии
-                    if (vidFor != null) _versionChoice[vidFor] = new Dictionary<string, string>();
+                    var versionsId = J.S(q, "versions_id", null);   // „versions_id“: къде се пазят избраните версии
+                    if (versionsId != null) _versionChoice[versionsId] = new Dictionary<string, string>();
                     foreach (var o in J.A(q, "options").Select(J.D)) {
                         var cb2 = new CheckBox { Text = J.S(o, "text", null), AutoSize = true,
                             Font = Theme.Base, Checked = dv.Contains(J.S(o, "value", null)),
@@ -136,7 +136,7 @@ namespace Nashlyakvachat {
                         list.Controls.Add(cb2);
                         var val = J.S(o, "value", null);
                         boxes.Add(new KeyValuePair<string, CheckBox>(val, cb2));
-                        if (vidFor != null) {
+                        if (versionsId != null) {
                             var cn = _r.ProductKey(val);
                             var vrow = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                                 WrapContents = false, Margin = new Padding(24, 0, 0, 6), Visible = cb2.Checked };
@@ -156,7 +156,7 @@ namespace Nashlyakvachat {
                             vrow.Controls.Add(vc);
                             if (vc.Items.Count == 0) vrow.Controls.Add(new Label { Text = "няма я в огледалото", AutoSize = true,
                                 Font = Theme.Hint, ForeColor = Theme.Bad, Margin = new Padding(8, 6, 0, 0) });
-                            var choice = _versionChoice[vidFor];
+                            var choice = _versionChoice[versionsId];
                             // The choice dictionary holds only products that are checked and have
                             // a selected version. Unchecking one removes its entry.
                             Action sync = () => {
@@ -170,7 +170,7 @@ namespace Nashlyakvachat {
                             sync();
                             list.Controls.Add(vrow);
                         }
-                        cb2.CheckedChanged += (s, e) => Refresh2();
+                        cb2.CheckedChanged += (s, e) => RefreshRows();
                     }
                     input = list; _getters[id] = () => boxes.Where(x => x.Value.Checked).Select(x => x.Key).ToList(); break;
                 case "multiline":
@@ -198,23 +198,23 @@ namespace Nashlyakvachat {
                     // Text.
                     input = tb; _getters[id] = () => tb is SecretBox ? ((SecretBox)tb).Secret : tb.Text;
                     if (J.B(q, "confirm", false)) {
-                        var s2 = new SecretBox { Width = 380, Font = Theme.Base };
+                        var confirmBox = new SecretBox { Width = 380, Font = Theme.Base };
                         extra = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                             WrapContents = false, Margin = new Padding(0, 6, 0, 0),
-                            Controls = { s2, new Label { Text = "още веднъж", AutoSize = true,
+                            Controls = { confirmBox, new Label { Text = "още веднъж", AutoSize = true,
                                 Font = Theme.Hint, ForeColor = Theme.Muted, Margin = new Padding(8, 6, 0, 0) } } };
-                        _confirm[id] = s2;
+                        _confirm[id] = confirmBox;
                     }
-                    // This must come after the confirm box is created, so sb2 can be found in
+                    // This must come after the confirm box is created, so confirmBox can be found in
                     // _confirm. The strength panel is shown only for password ids starting with
                     // "sql.".
                     if (type == "password" && id.StartsWith("sql.")) {
                         var pp = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                             WrapContents = false, Margin = new Padding(0, 4, 0, 0) };
-                        var sb2 = _confirm.ContainsKey(id) ? _confirm[id] : null;
+                        var confirmBox = _confirm.ContainsKey(id) ? _confirm[id] : null;
                         var checks = new[] { "поне 12 знака", "3 от 4: главни, малки, цифри, знаци" }
                             .Concat(new[] { "без кавички" })
-                            .Concat(sb2 == null ? new string[0] : new[] { "двете съвпадат" })
+                            .Concat(confirmBox == null ? new string[0] : new[] { "двете съвпадат" })
                             .Select(t => new Label { Tag = t, AutoSize = true, Font = Theme.Hint,
                                 Margin = new Padding(0, 0, 14, 0) }).ToArray();
                         foreach (var c in checks) pp.Controls.Add(c);
@@ -222,9 +222,9 @@ namespace Nashlyakvachat {
                             var p = ((SecretBox)tb).Secret;
                             // Each position must match the label at the same index in checks. The
                             // fourth value is read only when the "двете съвпадат" label exists,
-                            // which happens only when sb2 is present.
+                            // which happens only when confirmBox is present.
                             var ok = new[] { p.Length >= 12, PwKinds(p) >= 3, p.Length > 0 && !p.Contains("\""),
-                                             sb2 != null && p.Length > 0 && sb2.Secret == p };
+                                             confirmBox != null && p.Length > 0 && confirmBox.Secret == p };
                             for (int i = 0; i < checks.Length; i++) {
                                 checks[i].Text = (ok[i] ? "✓ " : "✗ ") + checks[i].Tag;
                                 checks[i].ForeColor = ok[i] ? Theme.Ok : Theme.Bad;
@@ -232,12 +232,12 @@ namespace Nashlyakvachat {
                         };
                         // upd is called once immediately, so the labels show ✗ marks before
                         // anything is typed.
-                        tb.TextChanged += (s, e) => upd(); if (sb2 != null) sb2.TextChanged += (s, e) => upd(); upd();
+                        tb.TextChanged += (s, e) => upd(); if (confirmBox != null) confirmBox.TextChanged += (s, e) => upd(); upd();
                         var gen = new LinkLabel { Text = "Генерирай парола", AutoSize = true, Font = Theme.Label,
                             LinkColor = Theme.Accent, ActiveLinkColor = Theme.AccentHover, Margin = new Padding(0, 4, 0, 0) };
                         gen.LinkClicked += (s, e) => {
                             var np = Passwords.Generate(16);
-                            ((SecretBox)tb).Secret = np; if (sb2 != null) sb2.Secret = np; upd();
+                            ((SecretBox)tb).Secret = np; if (confirmBox != null) confirmBox.Secret = np; upd();
                             Passwords.Show(this.FindForm(), np); // показваме я — човекът трябва да знае и записа
                         };
                         pp.Controls.Add(gen);
@@ -293,18 +293,18 @@ namespace Nashlyakvachat {
                 // The id is marked secret even when no value was stored.
                 if (J.B(q, "local_only", false) || type == "password") a.Secret.Add(id);
                 AddChoice(a, q, v);
-                var vid2 = J.S(q, "versions_id", null);
+                var versionsId = J.S(q, "versions_id", null);
                 // Version choices are copied into Values only when the owning multichoice produced
                 // a value and registered a versions_id. The copy keeps later UI changes out of the
                 // result.
-                if (vid2 != null && v != null && _versionChoice.ContainsKey(vid2))
-                    a.Values[vid2] = new Dictionary<string, string>(_versionChoice[vid2]);
+                if (versionsId != null && v != null && _versionChoice.ContainsKey(versionsId))
+                    a.Values[versionsId] = new Dictionary<string, string>(_versionChoice[versionsId]);
             }
             return a;
         }
 
         // Секциите се виждат не по правила, а по това дали в тях има нещо видимо
-        private void Refresh2() {
+        private void RefreshRows() {
             // Re-entry guard. Setting widgets here and in the select-all handler raises
             // CheckedChanged and SelectedIndexChanged, which would each start another full pass.
             // While _building is set those events are ignored, so one pass runs at the end.
@@ -380,7 +380,7 @@ namespace Nashlyakvachat {
             grid.ResumeLayout();
         }
 
-        public string Validate2(Answers a) {
+        public string ValidateAnswers(Answers a) {
             var prods = a.Get("mi.products") as List<string>;
             // The prompt appears only when no product is chosen and none of the three flags is
             // "true". Declining returns an empty string, which differs from null: null means every
