@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -213,7 +214,7 @@ namespace Nashlyakvachat {
     /// <summary>
     /// Empty when the assembly has no BuildDate metadata, and Full then shows only the version.
     /// </summary>
-    public static readonly string BuildDate = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>(), a => a.Key == "BuildDate"), a => a.Value)) ?? "";
+    public static readonly string BuildDate = Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>().Where(a => a.Key == "BuildDate").Select(a => a.Value).FirstOrDefault() ?? "";
     public static string Full { get { return Version + (BuildDate == "" ? "" : " · " + BuildDate); } }
 
     public static string Os() {

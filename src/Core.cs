@@ -226,8 +226,7 @@ namespace Nashlyakvachat
                     case "current_version":
                     {
                         if (pk == null) return "";
-                        var cur = r.Current(pk);
-                        return cur ?? "";
+                        return r.Current(pk) ?? "";
                     }
                     // An unknown name stays as it was written, braces included. For example,
                     // "{xyz}" with no answer "xyz" is left unchanged.

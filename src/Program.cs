@@ -74,7 +74,7 @@ namespace Nashlyakvachat {
             return bad;
         }
         static int SelfTest(string[] args) {
-            AttachConsole(-1); Console.OutputEncoding = System.Text.Encoding.UTF8; try {
+            AttachConsole(-1); Console.OutputEncoding = Encoding.UTF8; try {
                 // args[1] is the login and args[2] the answers file; a missing one throws and ends
                 // with exit code 2.
                 var api = new Api(); api.Login(args[1], Environment.GetEnvironmentVariable("NSHL_TEST_PW"));

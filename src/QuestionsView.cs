@@ -241,8 +241,8 @@ namespace Nashlyakvachat {
                             Passwords.Show(this.FindForm(), np); // показваме я — човекът трябва да знае и записа
                         };
                         pp.Controls.Add(gen);
-                        extra = extra == null ? (Control)pp :
-                            (Control)new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false,
+                        extra = extra == null ? pp :
+                            new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false,
                                 AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = new Padding(0),
                                 Controls = { extra, pp } };
                     }
@@ -366,9 +366,8 @@ namespace Nashlyakvachat {
                 if (cur != null && cmb.Items.Contains(cur)) cmb.SelectedItem = cur;
                 else if (cmb.Items.Count > 0) cmb.SelectedIndex = 0;   // иначе — първата налична
                 if (cmb.SelectedItem != null) keep[m] = (string)cmb.SelectedItem;
-                var mid = m;
                 cmb.SelectedIndexChanged += (s, e) => {
-                    if (cmb.SelectedItem != null) keep[mid] = (string)cmb.SelectedItem;
+                    if (cmb.SelectedItem != null) keep[m] = (string)cmb.SelectedItem;
                 };
                 grid.RowCount++;
                 grid.Controls.Add(new Label { Text = _r.ProductTitle(p), AutoSize = true,
